@@ -82,7 +82,7 @@ public class HUDManager : NetworkBehaviour
     public void FillEndGameStats(EndOfGameStats stats, int scrapCollected = 0) {
         var total = RoundManager.Instance ? RoundManager.Instance.totalScrapValueInLevel : 0f;
         var share = total > 0 ? scrapCollected / total : 0f;
-        if (statsUIElements.gradeLetter) statsUIElements.gradeLetter.text = share >= .8f ? "S" : share >= .5f ? "A" : share >= .35f ? "B" : share >= .2f ? "C" : share >= .06f ? "D" : "F";
+        if (statsUIElements != null && statsUIElements.gradeLetter) statsUIElements.gradeLetter.text = share >= .8f ? "S" : share >= .5f ? "A" : share >= .35f ? "B" : share >= .2f ? "C" : share >= .06f ? "D" : "F";
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ApplyPenalty(int playersDead, int bodiesInsured) { }

@@ -128,8 +128,8 @@ namespace UnityEngine
         static IEnumerable<MonoBehaviour> Order(List<MonoBehaviour> all) => all.OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrderAttribute>()?.order ?? 0);
         static List<MonoBehaviour> Behaviours() => Behaviours<MonoBehaviour>();
         internal static List<T> Behaviours<T>() => Live.ToList().SelectMany(g => g.components.ToList()).OfType<T>().ToList();
-        /// <summary>Destroys every object, as a scene unload does, and resets time.</summary>
-        public static void Clear() { foreach (var go in Live.ToList()) Object.Destroy(go); Live.Clear(); Time.frameCount = 0; Time.time = Time.unscaledTime = 0; }
+        /// <summary>Destroys every object, as a scene unload does, and resets time and input.</summary>
+        public static void Clear() { foreach (var go in Live.ToList()) Object.Destroy(go); Live.Clear(); Time.frameCount = 0; Time.time = Time.unscaledTime = 0; InputSystem.Keyboard.current = new(); InputSystem.Mouse.current = new(); }
     }
 
     public static class Time

@@ -57,8 +57,7 @@ namespace BepInEx.Logging
     {
         /// <summary>Every line logged by any source, as "[Level] text".</summary>
         public static List<string> Lines { get; } = new();
-        public ManualLogSource(string name) => SourceName = name;
-        public string SourceName { get; }
+        public ManualLogSource(string name) { }
         void Log(string level, object data) { var line = $"[{level}] {data}"; Lines.Add(line); }
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
@@ -94,7 +93,6 @@ namespace BepInEx.Configuration
     {
         T value;
         public T Value { get => value; set => this.value = (T)(Description.AcceptableValues?.Clamp(value) ?? value); }
-        public T DefaultValue { get; internal set; }
         internal override object Boxed { get => value; set => Value = (T)value; }
     }
 
@@ -109,7 +107,7 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description) {
             if (entries.TryGetValue((section, key), out var had)) return (ConfigEntry<T>)had;
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description ?? new ConfigDescription(""), Type = typeof(T) };
-            entry.Value = entry.DefaultValue = defaultValue;
+            entry.Value = defaultValue;
             if (read.TryGetValue((section, key), out var text)) Parse(entry, text);
             entries[(section, key)] = entry; Save();
             return entry;

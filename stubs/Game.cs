@@ -16,7 +16,7 @@ using UnityEngine.UI;
 
 namespace Dissonance
 {
-    public class VoicePlayerState { public bool IsSpeaking { get; set; } public float Amplitude { get; set; } }
+    public class VoicePlayerState { public bool IsSpeaking { get; set; } }
 }
 
 namespace GameNetcodeStuff

@@ -24,8 +24,6 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; set; }
         public bool IsServer { get; set; }
-        public bool IsClient { get; set; } = true;
-        public bool IsHost => IsServer && IsClient;
         public ulong LocalClientId { get; set; }
         public CustomMessagingManager CustomMessagingManager { get; } = new();
     }
@@ -44,7 +42,6 @@ namespace Unity.Netcode
         public List<(string name, ulong client, byte[] data)> Sent { get; } = new();
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
         public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
-        public bool Handles(string name) => handlers.ContainsKey(name);
         public void SendNamedMessage(string name, ulong clientId, FastBufferWriter writer, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced) {
             var data = writer.ToArray();
             var me = NetworkManager.Singleton;

@@ -249,7 +249,7 @@ public sealed class Plugin : BaseUnityPlugin {
         [HarmonyPrefix, HarmonyPatch(typeof(Animator), "SetTrigger", new[] { typeof(string) })]
         static void Cue(Animator __instance, string __0) {
             if (__0 != "displayStats" && __0 != "displayStatsChallenge") return;
-            if (!current || current.ui == null || !current.host || current.host.endgameStatsAnimator != __instance) return;
+            if (!current || current.ui == null || !current.reportOn.Value || !current.host || current.host.endgameStatsAnimator != __instance) return;
             try { current.ui.Open(); } catch (System.Exception ex) { current.Fail(ex); }
         }
         [HarmonyPostfix, HarmonyPatch(typeof(HUDManager), nameof(HUDManager.ApplyPenalty))]

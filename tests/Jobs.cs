@@ -109,6 +109,10 @@ public sealed class Jobs : System.IDisposable
         scene.EndRound(420); scene.Frames(60);
         Assert.DoesNotContain("Round results", Panel);
         Assert.True(scene.hud.endgameStatsAnimator.gameObject.activeSelf);
+        scene.Set("View", "Report", "true"); scene.NextDay(); scene.Kill(); scene.Frames(2);
+        scene.hud.FillEndGameStats(new EndOfGameStats(), 420); scene.Set("View", "Report", "false");
+        scene.hud.endgameStatsAnimator.SetTrigger("displayStats");
+        Assert.DoesNotContain("Round results", Panel);
     }
 
     [Fact]

@@ -32,19 +32,15 @@ namespace RenraDex.Watch
         private const float ProbeRadius = 0.27f;
         private const float ClearanceRadius = 0.24f;
         /// <summary>
-        /// Arm length below which the watched body is hidden. Follow also reuses it as the station
-        /// height aboard the ship.
+        /// Arm length below which the watched body is hidden.
         /// </summary>
         private const float CloseHideDistance = 0.58f;
         /// <summary>
-        /// Doubles as a distance and a weight: it is the body-hide distance, the near-clip margin
-        /// behind the focus in ForegroundClip, and the 0.6 visibility factor in the placement
-        /// scores.
+        /// Distance from the eye camera below which the watched body is hidden.
         /// </summary>
         private const float EyeBodyHideDistance = 0.6f;
         /// <summary>
-        /// Arm length below which first-person arms stay visible during a blend. ProbeArm also uses
-        /// it as the shortest arm it will return.
+        /// Arm length below which first-person arms stay visible during a blend.
         /// </summary>
         private const float EyeArmsShowDistance = 0.18f;
 
@@ -697,7 +693,7 @@ namespace RenraDex.Watch
                 worldMask,
                 QueryTriggerInteraction.Ignore))
             {
-                usable = Mathf.Max(EyeArmsShowDistance, hit.distance - 0.06f);
+                usable = Mathf.Max(0.18f, hit.distance - 0.06f);
                 point = focus + armDirLocal * usable;
                 normal = hit.normal;
             }
@@ -726,7 +722,7 @@ namespace RenraDex.Watch
                 else
                 {
                     usable = Mathf.Max(
-                        EyeArmsShowDistance,
+                        0.18f,
                         usable - 0.16f);
                     point = focus + armDirLocal * usable;
                 }
@@ -884,7 +880,7 @@ namespace RenraDex.Watch
             return Mathf.Max(
                 original,
                 Mathf.Min(
-                    focusDepth - EyeBodyHideDistance,
+                    focusDepth - 0.6f,
                     hitDepth + 0.22f));
         }
 
@@ -900,7 +896,7 @@ namespace RenraDex.Watch
             bool structural = false)
         {
             Vector3 body = p.transform.position;
-            Vector3 side = p.transform.right * ClearanceRadius;
+            Vector3 side = p.transform.right * 0.24f;
             Vector3 eye = p.gameplayCamera
                 ? p.gameplayCamera.transform.position
                 : body + Vector3.up * 1.55f;
@@ -1023,7 +1019,7 @@ namespace RenraDex.Watch
 
             Vector3 arm = desired - focus;
             float bestScore = bestDistance * (
-                0.4f + EyeBodyHideDistance *
+                0.4f + 0.6f *
                 ScoreVisibility(p, best, worldMask));
             for (int index = 0; index < DodgeAngles.Length; index++)
             {
@@ -1050,7 +1046,7 @@ namespace RenraDex.Watch
                 // Example: the straight result at 1.0 m with full visibility scores 1.0. A 25° arm
                 // clear for 2 m with visibility 0.75 scores 2 × 0.85 × 0.94 ≈ 1.6 and wins.
                 float score = distance *
-                    (0.4f + EyeBodyHideDistance * visibility) *
+                    (0.4f + 0.6f * visibility) *
                     angleWeight;
                 if (score > bestScore)
                 {
@@ -1074,7 +1070,7 @@ namespace RenraDex.Watch
                 raisedPoint,
                 worldMask);
             float raisedScore = raisedDistance *
-                (0.4f + EyeBodyHideDistance * raisedVisibility) * 0.92f;
+                (0.4f + 0.6f * raisedVisibility) * 0.92f;
             if (raisedScore > bestScore)
             {
                 best = raisedPoint;
@@ -1357,7 +1353,7 @@ namespace RenraDex.Watch
                 // steers both the direction and the distance below.
                 float trailWeight = Shots.TrailBlendWeight(
                     observedDistance,
-                    EyeBodyHideDistance,
+                    0.6f,
                     1.5f);
                 Vector3 observedDirection = observedDistance > 0.05f
                     ? short1 / observedDistance
@@ -1499,7 +1495,7 @@ namespace RenraDex.Watch
                     float principalHeight;
                     switch (currentArea)
                     {
-                        case Area.Ship: principalHeight = CloseHideDistance; break;
+                        case Area.Ship: principalHeight = 0.58f; break;
                         case Area.Vehicle: principalHeight = 3.5f; break;
                         case Area.Outside: principalHeight = 3.1f; break;
                         default: principalHeight = 1.75f; break;
@@ -1515,7 +1511,7 @@ namespace RenraDex.Watch
                     // see it earn a bonus.
                     Vector3 intendedFrom = focus +
                         Vector3.ClampMagnitude(
-                            smoothVel * EyeBodyHideDistance,
+                            smoothVel * 0.6f,
                             2.3f);
                     float stationClearance = currentArea == Area.Ship
                         ? 1f
@@ -1654,7 +1650,7 @@ namespace RenraDex.Watch
                                     intendedFrom,
                                     worldMask))
                             {
-                                score += EyeBodyHideDistance;
+                                score += 0.6f;
                             }
 
                             if (hadStation)
@@ -2733,7 +2729,7 @@ namespace RenraDex.Watch
             // 1 − Shots.ArrivalWeight and turns toward the subject by that weight. Its time does
             // not advance on the frame the jump is detected.
             if (mode == Perspective.Route && !blend &&
-                arrivalTime < 1.55f)
+                arrivalTime < Shots.ArrivalDuration)
             {
                 float arrivalAmount = Shots.ArrivalWeight(arrivalTime);
                 Vector3 step = LevelArc(

@@ -472,7 +472,7 @@ static class Shots {
             8 => (-.55f, 1.36f, 2.6f + 1.35f * c),
             9 => (3.1f * s, 1.7f + s, -2.2f - System.Math.Abs(c)),
             10 => (0, 1.28f, -4.4f),
-            _ => (0, ArrivalDuration, -2.6f)
+            _ => (0, 1.55f, -2.6f)
         };
     }
 }

@@ -1347,8 +1347,8 @@ namespace RenraDex.Watch
                     clearTrailPoint = candidate;
                 }
 
-                Vector3 short1 = clearTrailPoint - focus;
-                float observedDistance = short1.magnitude;
+                Vector3 observedOffset = clearTrailPoint - focus;
+                float observedDistance = observedOffset.magnitude;
                 // Shots.TrailBlendWeight turns the clear trail distance into a 0..1 weight, which
                 // steers both the direction and the distance below.
                 float trailWeight = Shots.TrailBlendWeight(
@@ -1356,7 +1356,7 @@ namespace RenraDex.Watch
                     0.6f,
                     1.5f);
                 Vector3 observedDirection = observedDistance > 0.05f
-                    ? short1 / observedDistance
+                    ? observedOffset / observedDistance
                     : fallback;
                 fallback = Vector3.Slerp(
                     fallback,
@@ -1433,7 +1433,7 @@ namespace RenraDex.Watch
                 float stationDistance = Vector3.Distance(
                     station,
                     focus);
-                float recentudeRange = dodgeStructure && !blocked
+                float keepRange = dodgeStructure && !blocked
                     ? maxDistance * 1.2f
                     : maxDistance;
                 // Recompute when there is no station or it is out of range, or when a structural
@@ -1442,7 +1442,7 @@ namespace RenraDex.Watch
                 // the 1.15 s hold has expired.
                 bool recompute;
                 if (!hasStation ||
-                    stationDistance > recentudeRange)
+                    stationDistance > keepRange)
                 {
                     recompute = true;
                 }
@@ -1483,7 +1483,7 @@ namespace RenraDex.Watch
                     // Two passes of 8 azimuths 45° apart, relative to the fallback direction: pass
                     // 0 offset by 22.5° at +0.35 m, pass 1 unshifted at −0.25 m, 16 candidates in
                     // total.
-                    int fibonacciSamples = 8;
+                    int azimuthSamples = 8;
                     float principalDistance;
                     switch (currentArea)
                     {
@@ -1509,7 +1509,7 @@ namespace RenraDex.Watch
                     bool found = false;
                     // Predicted focus 0.6 s ahead, capped at 2.3 m. Structural candidates that can
                     // see it earn a bonus.
-                    Vector3 intendedFrom = focus +
+                    Vector3 predictedFocus = focus +
                         Vector3.ClampMagnitude(
                             smoothVel * 0.6f,
                             2.3f);
@@ -1522,10 +1522,10 @@ namespace RenraDex.Watch
                             (pass == 0 ? 0.35f : -0.25f);
                         for (
                             int sample = 0;
-                            sample < fibonacciSamples;
+                            sample < azimuthSamples;
                             sample++)
                         {
-                        float azimuth = 360f / fibonacciSamples * sample +
+                        float azimuth = 360f / azimuthSamples * sample +
                             (pass == 0 ? 22.5f : 0f);
                         Vector3 candidateDirection =
                             Quaternion.Euler(0f, azimuth, 0f) * fallback;
@@ -1611,13 +1611,13 @@ namespace RenraDex.Watch
                             Vector3 runDirection = smoothVel.sqrMagnitude > 0.36f
                                 ? smoothVel.normalized
                                 : -fallback;
-                            Vector3 campaignOffset = candidatePoint - focus;
-                            campaignOffset.y = 0f;
+                            Vector3 candidateOffset = candidatePoint - focus;
+                            candidateOffset.y = 0f;
                             float longitudinal = Mathf.Clamp(
-                                Vector3.Dot(campaignOffset, runDirection),
+                                Vector3.Dot(candidateOffset, runDirection),
                                 0f,
                                 5f);
-                            Vector3 lateral = campaignOffset -
+                            Vector3 lateral = candidateOffset -
                                 runDirection * longitudinal;
                             if (lateral.sqrMagnitude < 2.25f)
                             {
@@ -1625,11 +1625,11 @@ namespace RenraDex.Watch
                             }
                             if (hadStation)
                             {
-                                Vector3 currentRun = station - focus;
-                                currentRun.y = 0f;
+                                Vector3 stationOffset = station - focus;
+                                stationOffset.y = 0f;
                                 if (Vector3.Dot(
-                                    campaignOffset.normalized,
-                                    currentRun.normalized) < 0.57f)
+                                    candidateOffset.normalized,
+                                    stationOffset.normalized) < 0.57f)
                                 {
                                     continue;
                                 }
@@ -1642,12 +1642,12 @@ namespace RenraDex.Watch
                             if (!hadStation)
                             {
                                 score += Vector3.Dot(
-                                    campaignOffset.normalized,
+                                    candidateOffset.normalized,
                                     fallback);
                             }
                             if (!IndoorDirector.Blocked(
                                     candidatePoint,
-                                    intendedFrom,
+                                    predictedFocus,
                                     worldMask))
                             {
                                 score += 0.6f;
@@ -1843,8 +1843,8 @@ namespace RenraDex.Watch
         /// <summary>
         /// Smoothed FOV applied to the spectate camera. A value under 1 means not yet initialised.
         /// </summary>
-        private float cabinFov;
-        private float cabinFovVel;
+        private float smoothFov;
+        private float smoothFovVel;
         private float postureDistVel;
         private float postureHeightOffset;
         private float postureHeightVel;
@@ -2355,15 +2355,15 @@ namespace RenraDex.Watch
                         // at 1.35.
                         var (sideways, height, backward) =
                             Shots.Rail(style, time);
-                        float shiningDistance =
+                        float railScale =
                             Shots.ContextScale(
                                 currentArea == Area.Inside,
                                 currentArea == Area.Ship,
                                 currentArea == Area.Vehicle) * zoom;
                         desired = bodyPosition + bodyRotation * new Vector3(
-                            sideways * shiningDistance,
-                            height * Mathf.Min(shiningDistance, 1.35f),
-                            backward * shiningDistance);
+                            sideways * railScale,
+                            height * Mathf.Min(railScale, 1.35f),
+                            backward * railScale);
                     }
                 }
 
@@ -2839,14 +2839,14 @@ namespace RenraDex.Watch
                     placementFocus,
                     worldMask,
                     clip);
-                Vector3 localDecoupleHit =
+                Vector3 cameraForward =
                     worldRot * Vector3.forward;
                 float focusDepth = Vector3.Dot(
                     placementFocus - worldPos,
-                    localDecoupleHit);
+                    cameraForward);
                 // Planned clip depth: 0.49 m short of the focus, at most 2.15 and at least the
                 // camera's own clip. Example: a focus 2 m ahead gives 1.51.
-                float intentional = Mathf.Max(
+                float plannedDepth = Mathf.Max(
                     clip,
                     Mathf.Min(
                         2.15f,
@@ -2855,7 +2855,7 @@ namespace RenraDex.Watch
                 // wall depth lies beyond the current depth and at 2.8/s otherwise.
                 clipDepth = Mathf.MoveTowards(
                     clipDepth,
-                    Mathf.Min(intentional, nearest),
+                    Mathf.Min(plannedDepth, nearest),
                     dt * (nearest > clipDepth
                         ? 11f
                         : 2.8f));
@@ -2864,7 +2864,7 @@ namespace RenraDex.Watch
                     borrowed.nearClipPlane = Mathf.Clamp(
                         clipDepth,
                         clip,
-                        intentional);
+                        plannedDepth);
                 }
 
                 // Blur weight rises at 6/s while fewer than three of the four body points are
@@ -2919,24 +2919,24 @@ namespace RenraDex.Watch
             // Eyes when it was set, and otherwise the camera's own FOV. It is eased with
             // SmoothDamp at 0.35 s and up to 90 deg/s, and written only when it differs by more
             // than 0.05.
-            float weightedFov =
+            float targetFov =
                 currentArea == Area.Elevator
                     ? Mathf.Max(90f, savedFov)
                     : mode == Perspective.Eyes &&
                         firstPersonFov >= 40f
                             ? firstPersonFov
                             : savedFov;
-            if (cabinFov < 1f) cabinFov = savedFov;
-            cabinFov = Mathf.SmoothDamp(
-                cabinFov,
-                weightedFov,
-                ref cabinFovVel,
+            if (smoothFov < 1f) smoothFov = savedFov;
+            smoothFov = Mathf.SmoothDamp(
+                smoothFov,
+                targetFov,
+                ref smoothFovVel,
                 0.35f,
                 90f,
                 dt);
-            if (Mathf.Abs(cabinFov - savedFov) > 0.05f)
+            if (Mathf.Abs(smoothFov - savedFov) > 0.05f)
             {
-                borrowed.fieldOfView = cabinFov;
+                borrowed.fieldOfView = smoothFov;
             }
         }
 

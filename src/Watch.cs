@@ -193,7 +193,7 @@ namespace RenraDex.Watch
         /// World size comes from box size times lossy scale for box colliders and from bounds
         /// otherwise, taken separately for each axis.
         /// </summary>
-        private static bool Slender(Collider collider) => Shots.Slender(Mathf.Abs((collider is BoxCollider box ? Vector3.Scale(box.size, box.transform.lossyScale) : collider.bounds.size).x), Mathf.Abs((collider is BoxCollider boxSize ? Vector3.Scale(boxSize.size, boxSize.transform.lossyScale) : collider.bounds.size).y), Mathf.Abs((collider is BoxCollider boxSizeAgain ? Vector3.Scale(boxSizeAgain.size, boxSizeAgain.transform.lossyScale) : collider.bounds.size).z));
+        private static bool Slender(Collider collider) => Shots.Slender(Mathf.Abs((collider is BoxCollider boxX ? Vector3.Scale(boxX.size, boxX.transform.lossyScale) : collider.bounds.size).x), Mathf.Abs((collider is BoxCollider boxY ? Vector3.Scale(boxY.size, boxY.transform.lossyScale) : collider.bounds.size).y), Mathf.Abs((collider is BoxCollider boxZ ? Vector3.Scale(boxZ.size, boxZ.transform.lossyScale) : collider.bounds.size).z));
 
         /// <summary>
         /// Casts a ray, or a sphere when radius is positive, ignoring triggers; if the first hit is
@@ -430,13 +430,13 @@ namespace RenraDex.Watch
             // The near plane goes .42 past the obstruction, but no deeper than .42 before the
             // focus or .52 before the feet, and never under .04, so geometry in front of the
             // player is clipped.
-            float targetDepth = Mathf.Min(face.z - .42f, ground.z - .52f), joinedMass = obstruction > lens.nearClipPlane + .04f ? obstruction + .42f : targetDepth;
-            inset.nearClipPlane = Mathf.Max(.04f, Mathf.Min(joinedMass, targetDepth));
-            float height2 = inset.nearClipPlane * Mathf.Tan(lens.fieldOfView * Mathf.Deg2Rad * .5f), width2 = height2 * lens.aspect;
+            float targetDepth = Mathf.Min(face.z - .42f, ground.z - .52f), pastObstruction = obstruction > lens.nearClipPlane + .04f ? obstruction + .42f : targetDepth;
+            inset.nearClipPlane = Mathf.Max(.04f, Mathf.Min(pastObstruction, targetDepth));
+            float halfHeight = inset.nearClipPlane * Mathf.Tan(lens.fieldOfView * Mathf.Deg2Rad * .5f), halfWidth = halfHeight * lens.aspect;
             // Off-axis frustum covering only the ellipse's bounding rectangle: each viewport edge
             // u maps to (2u - 1) times the near-plane half size, so the inset lines up with the
             // main view.
-            inset.projectionMatrix = Matrix4x4.Frustum((2f * (center.x - clearance.x) - 1f) * width2, (2f * (center.x + clearance.x) - 1f) * width2, (2f * (center.y - clearance.y) - 1f) * height2, (2f * (center.y + clearance.y) - 1f) * height2, inset.nearClipPlane, lens.farClipPlane);
+            inset.projectionMatrix = Matrix4x4.Frustum((2f * (center.x - clearance.x) - 1f) * halfWidth, (2f * (center.x + clearance.x) - 1f) * halfWidth, (2f * (center.y - clearance.y) - 1f) * halfHeight, (2f * (center.y + clearance.y) - 1f) * halfHeight, inset.nearClipPlane, lens.farClipPlane);
             if (!inset.enabled) inset.enabled = true;
             RectTransform close = reveal.rectTransform;
             close.anchorMin = center - clearance; close.anchorMax = center + clearance;

@@ -40,7 +40,7 @@ public sealed class Plugin : BaseUnityPlugin {
     readonly Rig rig = new();
     readonly Harmony patcher = new(Id);
     SpectatorChat chat;
-    ConfigEntry<bool> hudOn, reportOn, china, pictures, cameras, chatOn, chatPopup;
+    ConfigEntry<bool> hudOn, reportOn, chinese, pictures, cameras, chatOn, chatPopup;
     ConfigEntry<bool> autoTrackIndoors, darknessLift, indoorCutaway, foregroundBlur, localReveal;
     ConfigEntry<float> darknessStrength, firstPersonFov;
     ConfigEntry<int> followResponse;
@@ -91,7 +91,7 @@ public sealed class Plugin : BaseUnityPlugin {
             new AcceptableValueRange<float>(0f, 110f)));
         // The default depends only on whether the localization plugin is loaded at first start.
         // Once the config file holds a value, the saved value is used instead.
-        china = Config.Bind("View", "Chinese", plugins.ContainsKey("RENRADEX.LethalChinese"), "Use Chinese labels with a compatible font.\n[中文] （仅客户端，重新进房或重启生效，默认自动检测 LethalChinese）开启后界面与提示使用简体中文标签；关闭后使用英文标签。");
+        chinese = Config.Bind("View", "Chinese", plugins.ContainsKey("RENRADEX.LethalChinese"), "Use Chinese labels with a compatible font.\n[中文] （仅客户端，重新进房或重启生效，默认自动检测 LethalChinese）开启后界面与提示使用简体中文标签；关闭后使用英文标签。");
         pictures = Config.Bind("View", "SteamAvatars", true, "Fetch small profile pictures.\n[中文] （仅客户端，重新进房或重启生效，默认 true）开启后在观战卡片与结算面板加载玩家 Steam 头像；关闭后不拉取头像。");
         chatOn = Config.Bind("Chat", "Enable", true, "Enable spectator chat group (protocol-compatible with Enhanced-Spectator v5).\n[中文] （仅客户端，即时生效，默认 true）开启后启用死亡观战专属文字频道（与 Enhanced-Spectator v5 协议互通）；关闭后停用观战频道。");
         chatPopup = Config.Bind("Chat", "Popup", true, "Pop up the spectator chat panel briefly when a new message arrives.\n[中文] （仅客户端，即时生效，默认 true）开启后收到新观战消息时短暂弹出聊天面板；关闭后仅在手动打开时查看。");
@@ -125,7 +125,7 @@ public sealed class Plugin : BaseUnityPlugin {
         // Chinese labels need the option turned on and a font on the spectating text. The font
         // must also either come with the localization plugin or contain the test glyph.
         // HasCharacter here searches fallback fonts and may add the glyph to a dynamic atlas.
-        if (!china.Value) return false;
+        if (!chinese.Value) return false;
         var font = hud && hud.spectatingPlayerText ? hud.spectatingPlayerText.font : null;
         return font && (Chainloader.PluginInfos.ContainsKey("RENRADEX.LethalChinese") || font.HasCharacter('观', true, true));
     }
@@ -150,17 +150,17 @@ public sealed class Plugin : BaseUnityPlugin {
             var me = round ? round.localPlayerController : null;
             // In menus or while loading there is no HUD or local player. Chat still ticks with
             // nulls and an inactive state, and any panel or camera state is released.
-            if (!hud || !me) { chat?.Tick(null, null, null, false, china.Value, chatOn.Value, chatPopup.Value); if (ui != null || watching || hudVisible) Release(); return; }
+            if (!hud || !me) { chat?.Tick(null, null, null, false, chinese.Value, chatOn.Value, chatPopup.Value); if (ui != null || watching || hudVisible) Release(); return; }
             // After a failure on the same HUD, only chat keeps running, and the camera and cards
             // stay vanilla.
-            if (failed && ReferenceEquals(hud, host)) { chat?.Tick(hud, round, me, false, china.Value, chatOn.Value, chatPopup.Value); return; }
+            if (failed && ReferenceEquals(hud, host)) { chat?.Tick(hud, round, me, false, chinese.Value, chatOn.Value, chatPopup.Value); return; }
             // A player still in the game-over animation does not count as dead. game needs the
             // vanilla spectate camera to be active and not overridden. typing also covers an open
             // quick menu, so hotkeys stay silent while the player writes or navigates.
             bool dead = me.isPlayerDead && me.isInGameOverAnimation <= 0, game = dead && !round.overrideSpectateCamera && round.spectateCamera && round.activeCamera == round.spectateCamera, menu = me.quickMenuManager && me.quickMenuManager.isMenuOpen, typing = me.isTypingChat || menu, reporting = ui?.Reporting == true;
             // The spectator chat is active only while dead, with no menu open and no report
             // showing.
-            chat?.Tick(hud, round, me, dead && !menu && !reporting, china.Value, chatOn.Value, chatPopup.Value);
+            chat?.Tick(hud, round, me, dead && !menu && !reporting, chinese.Value, chatOn.Value, chatPopup.Value);
             // A living player with no panel has nothing to animate or clean up.
             if (!dead && ui == null) return;
             Attach(hud);

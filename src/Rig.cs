@@ -579,14 +579,13 @@ namespace RenraDex.Watch
                     // 0.28 s for any switch into or out of Eyes, 0.26 s from Native, otherwise
                     // 0.28 s.
                     float duration = previous == Perspective.Eyes || mode == Perspective.Eyes ? 0.28f : previous == Perspective.Native ? 0.26f : 0.28f;
-                    bool keepFrom = hasLastPose;
-                    if (keepFrom)
+                    if (hasLastPose)
                     {
                         BeginBlend(duration);
                     }
                     // Restart keeps blend state only when a blend was actually started just
                     // before.
-                    Restart(keepFrom);
+                    Restart(hasLastPose);
                 }
                 changed = true;
             }
@@ -926,7 +925,7 @@ namespace RenraDex.Watch
                     count++;
                 }
             }
-            return (float)count * 0.25f;
+            return count * 0.25f;
         }
 
         /// <summary>
@@ -1378,10 +1377,9 @@ namespace RenraDex.Watch
                 // 1.75 sits halfway, SmoothStep gives 0.5, and the shift is 0.36 m.
                 if (indoorCutaway && currentArea == Area.Inside)
                 {
-                    Vector3 right = Vector3.Cross(
+                    Vector3 railRight = Vector3.Cross(
                         direction,
-                        Vector3.up);
-                    Vector3 railRight = right.normalized;
+                        Vector3.up).normalized;
                     float approach = Mathf.SmoothStep(
                         0f,
                         1f,
@@ -1697,13 +1695,12 @@ namespace RenraDex.Watch
                             stationDistance > maxDistance ||
                             blocked))
                     {
-                        Vector3 emergency = ProbeArm(
+                        station = ProbeArm(
                             focus,
                             focus + fallback * 2.75f +
                                 Vector3.up * 0.55f,
                             worldMask,
-                            out float emergencyDistance);
-                        station = emergency;
+                            out _);
                         hasStation = true;
                         holdStationUntil = time + 1.15f;
                         blockedSince = -1f;
@@ -1958,14 +1955,13 @@ namespace RenraDex.Watch
             Area currentArea = Classify(p, focus);
             // Detects the same subject suddenly relocating in Route: more than 5 m since the last
             // frame, or more than 1.5 m right after an arrival began.
-            bool subjectChanged =
+            bool arcFromSubject =
                 subject == p &&
                 mode == Perspective.Route &&
                 (bodyPosition - lastSubjectPos).sqrMagnitude >
                     (arrivalTime < 0.01f
                         ? 2.25f
                         : 25f);
-            bool arcFromSubject = subjectChanged;
             // The arrival arc needs a previous pose whose offset is at least 0.5 m. That offset is
             // frozen as the arc's start.
             if (arcFromSubject && arrivalTime >= 0.01f)
@@ -2688,7 +2684,7 @@ namespace RenraDex.Watch
                                 placementFocus,
                                 blended,
                                 worldMask,
-                                out float safeBlend);
+                                out _);
                     }
                     else
                     {
@@ -2744,7 +2740,7 @@ namespace RenraDex.Watch
                         focus,
                         requested,
                         worldMask,
-                        out float safeArrival);
+                        out _);
                 Vector3 toSubject = focus - worldPos;
                 if (toSubject.sqrMagnitude > 0.01f)
                 {

@@ -356,8 +356,8 @@ namespace RenraDex.Watch
         {
             GameObject camera = new GameObject("Spectator local view");
             camera.SetActive(false); inset = camera.AddComponent<Camera>(); inset.enabled = false;
-            HDAdditionalCameraData data = camera.AddComponent<HDAdditionalCameraData>(), source = lens.GetComponent<HDAdditionalCameraData>();
-            if (source) source.CopyTo(data);
+            HDAdditionalCameraData data = camera.AddComponent<HDAdditionalCameraData>(), lensData = lens.GetComponent<HDAdditionalCameraData>();
+            if (lensData) lensData.CopyTo(data);
             camera.SetActive(true);
             detail = new RenderTexture(288, 360, 24, RenderTextureFormat.ARGB32) { name = "Spectator detail", filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp };
             GameObject image = new GameObject("Spectator reveal", typeof(RectTransform)); image.transform.SetParent(rectTransform, false);
@@ -423,7 +423,6 @@ namespace RenraDex.Watch
             strength = amount; enabled = true; canvasRenderer.SetAlpha(1f); SetVerticesDirty(); preparedFrame = Time.frameCount;
             if (!showDetail) { HideInset(); return; }
             if (!inset) CreateInset(lens);
-            Vector2 clearance = radius;
             inset.CopyFrom(lens);
             inset.transform.SetPositionAndRotation(lens.transform.position, lens.transform.rotation);
             inset.rect = new Rect(0f, 0f, 1f, 1f); inset.depth = lens.depth - 1f; inset.targetTexture = detail; inset.useOcclusionCulling = false;
@@ -436,10 +435,10 @@ namespace RenraDex.Watch
             // Off-axis frustum covering only the ellipse's bounding rectangle: each viewport edge
             // u maps to (2u - 1) times the near-plane half size, so the inset lines up with the
             // main view.
-            inset.projectionMatrix = Matrix4x4.Frustum((2f * (center.x - clearance.x) - 1f) * halfWidth, (2f * (center.x + clearance.x) - 1f) * halfWidth, (2f * (center.y - clearance.y) - 1f) * halfHeight, (2f * (center.y + clearance.y) - 1f) * halfHeight, inset.nearClipPlane, lens.farClipPlane);
+            inset.projectionMatrix = Matrix4x4.Frustum((2f * (center.x - radius.x) - 1f) * halfWidth, (2f * (center.x + radius.x) - 1f) * halfWidth, (2f * (center.y - radius.y) - 1f) * halfHeight, (2f * (center.y + radius.y) - 1f) * halfHeight, inset.nearClipPlane, lens.farClipPlane);
             if (!inset.enabled) inset.enabled = true;
             RectTransform close = reveal.rectTransform;
-            close.anchorMin = center - clearance; close.anchorMax = center + clearance;
+            close.anchorMin = center - radius; close.anchorMax = center + radius;
             close.offsetMin = close.offsetMax = Vector2.zero;
             reveal.canvasRenderer.SetAlpha(amount);
         }

@@ -276,7 +276,7 @@ static class Shots {
     internal static float ArrivalWeight(float elapsed) {
         // Both branches equal SmootherStep(1 − u), so the weight falls smoothly from 1 at 0 s
         // through 0.5 at 0.775 s to 0 at 1.55 s.
-        var u = (float)Unit(elapsed / ArrivalDuration);
+        var u = Unit(elapsed / ArrivalDuration);
         return u < .5f ? 1 - SmootherStep(u) : SmootherStep(1 - u);
     }
     internal static float IndoorBlendSeconds(float minimum, float degrees, float travel = 0) {
